@@ -1,0 +1,20 @@
+namespace KactusDiscovery
+{
+using System.ServiceModel;
+
+/// <summary>
+/// Builds the channel of contract T to the application server: net.tcp with no security, at
+/// net.tcp://host:port/ followed by the contract's name.
+/// </summary>
+public class ServiceWrapper<T>
+{
+	public T Channel { get; private set; }
+
+	public ServiceWrapper(string valueA, string valueB)
+	{
+		ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+			new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+		Channel = fabrica.CreateChannel();
+	}
+}
+}
