@@ -25,6 +25,7 @@ namespace KNmPrantBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPrantWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmPrantWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPrantWCF/AS_GetParams", ReplyAction="http://kactus/IKNmPrantWCF/AS_GetParamsResponse")]
