@@ -98,12 +98,10 @@ public class Servidor
 				ArraySegment<byte> respuesta = codificador.WriteMessage(Responder(sesion, pedido), int.MaxValue, buffers);
 				MemoryStream registro = new MemoryStream();
 				registro.WriteByte(0x06);
-				for (int tamano = respuesta.Count; ; tamano >>= 7)
-				{
-					registro.WriteByte((byte)(tamano < 0x80 ? tamano : tamano & 0x7F | 0x80));
-					if (tamano < 0x80)
-						break;
-				}
+				int tamano = respuesta.Count;
+				for (; tamano >= 0x80; tamano >>= 7)
+					registro.WriteByte((byte)(tamano & 0x7F | 0x80));
+				registro.WriteByte((byte)tamano);
 				registro.Write(respuesta.Array, respuesta.Offset, respuesta.Count);
 				red.Write(registro.GetBuffer(), 0, (int)registro.Length);
 			}
