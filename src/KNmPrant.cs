@@ -82,13 +82,10 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 				return System.DBNull.Value;
 			return resultado;
 		}
-		catch (System.TimeoutException)
+		catch (System.TimeoutException e)
 		{
-				InicializaServer();
-				resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-				if (resultado == null)
-					return System.DBNull.Value;
-				return resultado;
+			// A timeout is not retried: the server may already have applied the delta.
+			throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message );
 		}
 		catch (Exception e)
 		{
@@ -503,8 +500,8 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		}	
 	}
 	/// <summary>
-	/// The only utility call that reconnects and retries once, on both communication errors and
-	/// timeouts.
+	/// The only utility call that reconnects and retries once, on communication errors. A timeout
+	/// reports the inactivity message.
 	/// </summary>
 	public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
 	{
@@ -532,14 +529,10 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 				pDataOUT = arrDatos;
 				return retorno;
 		}
-		catch (System.TimeoutException)
+		catch (System.TimeoutException e)
 		{
-				InicializaServer();
-			    object[] arrDatosB;
-                arrDatosB = (Object[])pDataIN;
-                int retorno = com.EjecutarSQL(arrDatosB, out arrDatos, out pStError);
-				pDataOUT = arrDatos;
-				return retorno;
+			// A timeout is not retried: the server may already have run the statement.
+			throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message );
 		}
 		catch (Exception e)
 		{

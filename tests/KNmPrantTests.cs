@@ -2,6 +2,7 @@ namespace KNmPrantBD.Tests
 {
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -155,6 +156,31 @@ public class KNmPrantTests
 		Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => cliente.Generic(new object[] { 1 }, out salida)).Message);
 		Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => cliente.BuscarFechaServidor()).Message);
 		Assert.Equal(3, Veces("ProgramLogin pDataIN={reconexion,5}"));
+	}
+
+	[Fact]
+	public void TiempoVencido_EnEscrituras_InformaSinReenviarlas()
+	{
+		Func<KNmPrant> lento = () =>
+		{
+			KNmPrant cliente = Conectar(new object[] { "demora" });
+			((System.ServiceModel.IContextChannel)typeof(KNmPrant).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente)).OperationTimeout = TimeSpan.FromSeconds(1);
+			return cliente;
+		};
+		KNmPrant escritor = lento(), consultor = lento();
+		Servidor.Demora = 2000;
+		try
+		{
+			Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => escritor.AS_ApplyUpdates("Demora", "d1", 0, out cantidad, ref dueno)).Message);
+			Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => consultor.EjecutarSQL(new object[] { "UPDATE t" }, out salida, out error)).Message);
+		}
+		finally
+		{
+			Servidor.Demora = 0;
+		}
+		Assert.Equal(2, Veces("ProgramLogin pDataIN={demora}"));
+		object parametros = "";
+		Assert.Equal(new object[] { "d1" }, Conectar(new object[] { "ana" }).AS_GetRecords("Demora", -1, out cantidad, 0, "", ref parametros, ref dueno));
 	}
 
 	[Fact]

@@ -25,6 +25,11 @@ public class Servidor
 	readonly TcpListener oyente;
 	readonly TextWriter salida;
 
+	/// <summary>
+	/// Milliseconds each answer waits after its call has run, as a slow server does.
+	/// </summary>
+	public int Demora;
+
 	public int Puerto { get { return ((IPEndPoint)oyente.LocalEndpoint).Port; } }
 
 	public static void Main(string[] args)
@@ -96,6 +101,7 @@ public class Servidor
 			{
 				Message pedido = codificador.ReadMessage(new ArraySegment<byte>(Leer(red, LeerTamano(red))), buffers);
 				ArraySegment<byte> respuesta = codificador.WriteMessage(Responder(sesion, pedido), int.MaxValue, buffers);
+				Thread.Sleep(Demora);
 				MemoryStream registro = new MemoryStream();
 				registro.WriteByte(0x06);
 				int tamano = respuesta.Count;
