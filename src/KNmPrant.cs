@@ -47,7 +47,9 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		g_valueB = valueB;
 	
 		// The endpoint values are stored before the channel is built, so InicializaServer can
-		// rebuild the channel with the same arguments.
+		// rebuild the channel with the same arguments. The channel it replaces is aborted first.
+		if (com != null)
+			((System.ServiceModel.IClientChannel)com).Abort();
 		com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPrantWCF>(valueA,valueB).Channel;
 	}
 
