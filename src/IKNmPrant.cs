@@ -15,7 +15,7 @@ public interface IKNmPrant
 	/// Must be called before any other member, since every call goes through the channel it
 	/// creates.
 	/// </summary>
-	void  Set_Appserver(string valueA, string valueB);	
+	void  Set_Appserver(string pStServidor, string pStPuerto);	
 	int  ProgramLogin (object p_data_in, out object p_data_out, out string p_txtError);
 	int  Generic (object pDataIN, out object pDataOUT );
 	DateTime  BuscarFechaServidor ();

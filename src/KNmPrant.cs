@@ -14,7 +14,7 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 	private ServiceReference.IKNmPrantWCF com;
 	private object g_data_in, g_data_out;
 	private string g_Txterror;
-	private string g_valueA, g_valueB;
+	private string g_servidor, g_puerto;
 
 	/// <summary>
 	/// This text is returned to COM clients whenever a timeout or connection loss is reported
@@ -33,7 +33,7 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 	/// </summary>
 	void InicializaServer()
 	{
-		Set_Appserver(g_valueA, g_valueB);
+		Set_Appserver(g_servidor, g_puerto);
 		// ProgramLogin stores g_data_in again and returns 0 on communication or timeout errors. So
 		// a relogin that cannot reach the server does not throw here, and the retried call that
 		// follows surfaces the failure.
@@ -41,16 +41,16 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 			throw new System.Runtime.InteropServices.COMException(g_Txterror);
 	}
 
-	public void Set_Appserver(string valueA, string valueB)
+	public void Set_Appserver(string pStServidor, string pStPuerto)
 	{
-		g_valueA = valueA;
-		g_valueB = valueB;
+		g_servidor = pStServidor;
+		g_puerto = pStPuerto;
 	
 		// The endpoint values are stored before the channel is built, so InicializaServer can
 		// rebuild the channel with the same arguments. The channel it replaces is aborted first.
 		if (com != null)
 			((System.ServiceModel.IClientChannel)com).Abort();
-		com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPrantWCF>(valueA,valueB).Channel;
+		com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPrantWCF>(pStServidor,pStPuerto).Channel;
 	}
 
 	public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, [System.Runtime.InteropServices.InAttribute] 

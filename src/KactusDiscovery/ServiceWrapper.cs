@@ -10,10 +10,10 @@ public class ServiceWrapper<T>
 {
 	public T Channel { get; private set; }
 
-	public ServiceWrapper(string valueA, string valueB)
+	public ServiceWrapper(string servidor, string puerto)
 	{
 		ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-			new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+			new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
 		Channel = fabrica.CreateChannel();
 	}
 }
