@@ -102,7 +102,7 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		ref object Params, [System.Runtime.InteropServices.InAttribute] 
 		[System.Runtime.InteropServices.ComAliasNameAttribute("KNmPrantBD.Variant")] ref object OwnerData)
 	{
-		object[] arregloA;
+		object[] arrParams;
 		if (CommandText == Convert.ToString(null))
 			CommandText = Convert.ToString("");
 		// A DBNull Params is sent as a one-element array holding "". Any other non-array value is
@@ -110,19 +110,19 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		if (Params is System.DBNull)
 			Params = "";
 		if (Params is Object[] && !(Params is DBNull))
-			arregloA = (Object[])Params;
+			arrParams = (Object[])Params;
 		else
 		{
-			arregloA = new Object[1];
-			arregloA[0] = Params;
+			arrParams = new Object[1];
+			arrParams[0] = Params;
 		}
 
 		object resultado;
 		try
 		{
-			resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arregloA, ref OwnerData);
+			resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
 			// Params is reset to "" after the call. Any values the service writes back into
-			// arregloA are not copied back to the caller.
+			// arrParams are not copied back to the caller.
 			Params = "";
 			return resultado;
 		}
@@ -133,14 +133,14 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		catch (System.ServiceModel.CommunicationException)
 		{
 			InicializaServer();
-			resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arregloA, ref OwnerData); 
+			resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData); 
 			Params = "";
 			return resultado;
 		}
 		catch (System.TimeoutException)
 		{
 				InicializaServer();
-				resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arregloA, ref OwnerData); 
+				resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData); 
 				Params = "";
 				return resultado;
 		}
@@ -153,19 +153,19 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 	public object AS_DataRequest(string ProviderName, 
 		[System.Runtime.InteropServices.InAttribute][System.Runtime.InteropServices.ComAliasName("KNmPrantBD.Variant")] object Data)
 	{
-	    object[] arregloB;
+	    object[] arrData;
 	    // Any Data that is not DBNull must be an object[]. The cast runs outside the try block, so
 	    // a bad type throws InvalidCastException directly instead of a COMException.
 	    if (!(Data is System.DBNull))
-            arregloB = (Object[])Data;
+            arrData = (Object[])Data;
 	    else
 	    {
-            arregloB = new Object[1];
-            arregloB[0] = "";
+            arrData = new Object[1];
+            arrData[0] = "";
 	    }
         try
 		{
-			return com.AS_DataRequest(ProviderName, arregloB);
+			return com.AS_DataRequest(ProviderName, arrData);
 		}
 		catch (System.ServiceModel.FaultException e)
 		{
@@ -176,7 +176,7 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 			// Only communication errors are retried here. A timeout reports the inactivity message
 			// so the user has to log in again.
 			InicializaServer();
-			return com.AS_DataRequest(ProviderName, arregloB); 
+			return com.AS_DataRequest(ProviderName, arrData); 
 		}
 		catch (System.TimeoutException e)
 		{
