@@ -103,13 +103,13 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		[System.Runtime.InteropServices.ComAliasNameAttribute("KNmPrantBD.Variant")] ref object OwnerData)
 	{
 		object[] arrParams;
-		if (CommandText == Convert.ToString(null))
-			CommandText = Convert.ToString("");
+		if (CommandText == null)
+			CommandText = "";
 		// A DBNull Params is sent as a one-element array holding "". Any other non-array value is
 		// wrapped too, because the contract takes object[]: Params 5 is sent as {5}.
 		if (Params is System.DBNull)
 			Params = "";
-		if (Params is Object[] && !(Params is DBNull))
+		if (Params is Object[])
 			arrParams = (Object[])Params;
 		else
 		{
