@@ -456,8 +456,7 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		try
 		{
 			object[] arrDatos = (Object[])pDataIN;
-			int regreso = com.GenerarRMT(arrDatos);
-			return regreso;
+			return com.GenerarRMT(arrDatos);
 		}
 		catch (System.ServiceModel.FaultException e)
 		{
@@ -523,13 +522,9 @@ public class KNmPrant : KNmPrantBD.IKNmPrant,Midas.IAppServer, IDisposable
 		catch (System.ServiceModel.CommunicationException)
 		{
 				InicializaServer();
-			    object[] arrDatosB;
-                // pDataIN is cast again for the retry. The first call's output array variable is
-                // reused to receive the retried result.
-                arrDatosB = (Object[])pDataIN;
-                int retorno = com.EjecutarSQL(arrDatosB, out arrDatos, out pStError);				
-				pDataOUT = arrDatos;
-				return retorno;
+				regreso = com.EjecutarSQL((Object[])pDataIN, out arrDatosOut, out pStError);
+				pDataOUT = arrDatosOut;
+				return regreso;
 		}
 		catch (System.TimeoutException e)
 		{
